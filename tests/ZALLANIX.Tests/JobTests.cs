@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ZALLANIX.Tests {
+    // Each test runs the built program as a user does, in a fresh folder holding the files it wrote,
+    // because Program keeps its file list and traps in static fields.
+    public class JobTests {
+        static (string console, string[] output) Run(string args, string input, params string[] namesAndTexts) {
+            string dir = Directory.CreateTempSubdirectory("zallanix").FullName;
+            for (int i = 0; i < namesAndTexts.Length; i += 2)
+                File.WriteAllText(Path.Combine(dir, namesAndTexts[i]), namesAndTexts[i + 1]);
+
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZALLANIX.dll"));
+            foreach (string arg in args.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                start.ArgumentList.Add(arg);
+            using (Process program = Process.Start(start)) {
+                program.StandardInput.Write(input);
+                program.StandardInput.Close();
+                string console = program.StandardOutput.ReadToEnd();
+                Assert.Equal("", program.StandardError.ReadToEnd());
+                program.WaitForExit();
+                string outFile = Path.Combine(dir, "out.txt");
+                string[] output = File.Exists(outFile) ? File.ReadAllLines(outFile) : null;
+                Directory.Delete(dir, true);
+                return (console, output);
+            }
+        }
+
+        static string[] Format(string document, string extraArgs = "", string macros = "") =>
+            Run("-m=m.txt -i=d.txt -o=out.txt " + extraArgs, "", "m.txt", macros, "d.txt", document).output;
+
+        [Fact]
+        public void Job2_FillsJustifiesAndPadsPages() {
+            Assert.Equal(new[] {
+                "Formatting   text  to  a  line",
+                "length means filling each line",
+                "with  words  and spreading the",
+                "spaces between them evenly.",
+                "", ""
+            }, Format(".PL 6\n.LN 30\nFormatting text to a line length means filling each line with words and spreading the spaces between them evenly.\n"));
+        }
+
+        [Fact]
+        public void Job3_PreviewsOnConsoleWithoutOutputFile() {
+            var (console, output) = Run("-m=m.txt -i=d.txt", "\n", "m.txt", "", "d.txt", "Line #N of #L\n.SP 2\nEnd.\n");
+            Assert.Null(output);
+            Assert.Equal("Enter output filename (defaults to no output file): Line 1 of 65\n\n\nEnd.\n", console);
+        }
+
+        [Fact]
+        public void Job4_BreakAndFillModes() {
+            Assert.Equal(new[] {
+                "Kept   as    is",
+                "  indented line",
+                "Filled  again  with  words and",
+                "more words here.",
+                "Short line",
+                "End.",
+                "", ""
+            }, Format(".PL 8\n.LN 30\n.NF\nKept   as    is\n  indented line\n.FI\nFilled again with words\nand more words here.\n.BR\nShort line\n.BR\nEnd.\n"));
+        }
+
+        [Fact]
+        public void Job6_SpacingAndNoSpaceMode() {
+            Assert.Equal(new[] { "a", "", "", "b", "", "c", "", "d", "e", "f", "", "" },
+                Format(".PL 12\n.NF\na\n.SP 2\nb\n.MS\n.BR\nc\n.BR\n.SS\nd\n.NS\n.SP 3\ne\nf\n"));
+        }
+
+        [Fact]
+        public void Job7_NewPageNeedAndPageNumbers() {
+            Assert.Equal(new[] { "a", "b", "c", "", "", "d", "", "", "", "", "e 10", "", "", "", "" },
+                Format(".PL 5\n.NF\na\nb\nc\n.BR\n.NL 3\nd\n.BR\n.PN 9\n.PG\ne #%\n"));
+        }
+
+        [Fact]
+        public void Job8_CentresTheNextLines() {
+            Assert.Equal(new[] { "            Title", "        Sub title here", "Normal text line.", "", "" },
+                Format(".PL 5\n.LN 30\n.CE 2\nTitle\nSub title here\nNormal text line.\n"));
+        }
+
+        [Fact]
+        public void Job11_HeaderTrapOnEveryPage() {
+            Assert.Equal(new[] { "Page 1", "a", "b", "c", "Page 2", "d", "e", "" },
+                Format(".PL 4\n.NF\na\nb\nc\nd\ne\n", "", ".DM HD\nPage #%\n..\n.AT 1 HD\n"));
+        }
+
+        [Fact]
+        public void Job13_CommentsAndIgnoredCommandsPrintNothing() {
+            Assert.Equal(new[] { "a", "b", "", "" }, Format(".PL 4\n.NF\na\n.* a comment\n.UL underlined text\n:TM 3\nb\n"));
+        }
+
+        [Fact]
+        public void Job14_RemoveDupLineFeedsDropsBlankLines() {
+            string document = ".PL 4\n.NF\na\n\nb\n";
+            Assert.Equal(new[] { "a", "", "b", "" }, Format(document));
+            Assert.Equal(new[] { "a", "b", "", "" }, Format(document, "-removeduplinefeeds"));
+        }
+    }
+}
