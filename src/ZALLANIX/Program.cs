@@ -27,6 +27,8 @@ namespace ZALLANIX {
             if (macrofile.Length == 0) {
                 Console.Write("Enter macro filename (defaults to MACRO.TXT): ");
                 macrofile = Console.ReadLine().Trim('"');
+                if (macrofile.Length == 0)
+                    macrofile = "MACRO.TXT";
             }
 
             if (inputfilelist.Length == 0) {
@@ -59,7 +61,7 @@ namespace ZALLANIX {
                     }
 
                     if (path == "")
-                        path = @".\";
+                        path = "." + Path.DirectorySeparatorChar;
 
                     string[] files2 = Directory.GetFiles(path, file);
                     foreach (string file2 in files2)

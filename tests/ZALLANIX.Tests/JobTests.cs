@@ -33,6 +33,21 @@ namespace ZALLANIX.Tests {
             Run("-m=m.txt -i=d.txt -o=out.txt " + extraArgs, "", "m.txt", macros, "d.txt", document).output;
 
         [Fact]
+        public void Job1_WildcardInputList() {
+            string[] output = Run("-m=m.txt -i=part*.txt -o=out.txt", "", "m.txt", ".PL 3\n.NF\n", "part1.txt", "first\n", "part2.txt", "second\n").output;
+            Assert.Equal(3, output.Length);
+            Assert.Contains("first", output);
+            Assert.Contains("second", output);
+        }
+
+        [Fact]
+        public void Job1_PromptsAndDefaultMacroFile() {
+            var (console, output) = Run("", "\npart1.txt\nout.txt\n", "MACRO.TXT", ".PL 3\n.NF\n.DM HD\nHeader\n..\n.AT 1 HD\n", "part1.txt", "text\n");
+            Assert.StartsWith("Enter macro filename (defaults to MACRO.TXT): Enter input filename list (comma separated): Enter output filename (defaults to no output file): ", console);
+            Assert.Equal(new[] { "Header", "text", "" }, output);
+        }
+
+        [Fact]
         public void Job2_FillsJustifiesAndPadsPages() {
             Assert.Equal(new[] {
                 "Formatting   text  to  a  line",
