@@ -351,7 +351,9 @@ namespace ZALLANIX {
         }
 
         public void Process(string line, bool toBuffer) {
-            if (line.Length == 2 || (line.Length > 2 && line.Substring(2, 1) == " ")) {
+            if (!line.StartsWith(".") && !line.StartsWith(":"))
+                WriteLine(line, toBuffer);
+            else if (line.Length == 2 || (line.Length > 2 && line.Substring(2, 1) == " ")) {
                 string cmdEcho = line.ToUpper().Substring(0, 2);
                 if (cmdEcho == ".*")
                     return;
@@ -584,10 +586,10 @@ namespace ZALLANIX {
                         break;
                     case ".AM":
                     case ":AM":
-                        definigMacro = true;
                         try {
                             string name = line.Substring(4);
                             if (macros.ContainsKey(name)) {
+                                definigMacro = true;
                                 currentMacroName = name;
                             }
                         } catch { }

@@ -97,6 +97,16 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
+        public void Job10_DefineAppendRunAndRemoveMacros() {
+            Assert.Equal(new[] {
+                "", "My title line", "Second line of it",
+                "", "My title line", "Second line of it", "An added line",
+                "Body of an unknown macro", ".TI", "End.", "", ""
+            }, Format(".PL 12\n.NF\n.TI\n.AM TI\nAn added line\n..\n.TI\n.AM NO\nBody of an unknown macro\n..\n.RM TI\n.TI\nEnd.\n",
+                "", ".DM TI\n.SP 1\nMy title line\nSecond line of it\n..\n"));
+        }
+
+        [Fact]
         public void Job11_HeaderTrapOnEveryPage() {
             Assert.Equal(new[] { "Page 1", "a", "b", "c", "Page 2", "d", "e", "" },
                 Format(".PL 4\n.NF\na\nb\nc\nd\ne\n", "", ".DM HD\nPage #%\n..\n.AT 1 HD\n"));
