@@ -57,7 +57,7 @@ namespace ZALLANIX {
 
             currentLineNumber++;
             //Insert SOLVOFEN-PR multiple-line spacing here
-            for (int i = 1; i < multipleLineSpacing; i++)
+            for (int i = 1; i < multipleLineSpacing && currentLineNumber <= currentPageLength; i++)
                 if (!traps.ContainsKey(currentLineNumber)) {
                     if (debug)
                         txtFile.Write("{0}:  ", currentLineNumber.ToString().PadLeft(6));
@@ -82,12 +82,12 @@ namespace ZALLANIX {
                         int ccWords = words.Length;
 
                         int ppPassOver = pp;
+                        if (currentIndentValue > 0 && line.StartsWith(" "))
+                            for (int i = 0; i < currentIndentValue; i++)
+                                st.Append(" ");
+
                         if (lineInBuffer % 2 == 0)
                             if (pp < ccWords - 1) {
-                                if (currentIndentValue > 0 && line.StartsWith(" "))
-                                    for (int i = 0; i < currentIndentValue; i++)
-                                        st.Append(" ");
-
                                 foreach (string word in words) {
                                     st.Append(word);
                                     st.Append(" ");
@@ -95,7 +95,7 @@ namespace ZALLANIX {
                                         st.Append(" ");
                                 }
                             } else {
-                                ppPassOver = currentLineLength - cc - pp + 1;
+                                ppPassOver = currentLineLength - cc - ccWords + 1;
                                 for (int i = 0; i < ccWords; i++) {
                                     st.Append(words[i]);
                                     st.Append(" ");
@@ -108,10 +108,6 @@ namespace ZALLANIX {
                         else {
                             ppPassOver = ccWords - pp;
                             if (pp < ccWords - 1) {
-                                if (currentIndentValue > 0 && line.StartsWith(" "))
-                                    for (int i = 0; i < currentIndentValue; i++)
-                                        st.Append(" ");
-
                                 foreach (string word in words) {
                                     st.Append(word);
                                     st.Append(" ");
@@ -119,7 +115,7 @@ namespace ZALLANIX {
                                         st.Append(" ");
                                 }
                             } else {
-                                int ppExtra = currentLineLength - cc - pp + 1;
+                                int ppExtra = currentLineLength - cc - ccWords + 1;
                                 foreach (string word in words) {
                                     st.Append(word);
                                     st.Append(" ");
@@ -132,7 +128,13 @@ namespace ZALLANIX {
                         }
                         break;
                     case 'C':
+                        st.Clear();
+                        st.Append(line.PadLeft(line.Length + (currentLineLength - line.Length) / 2));
+                        break;
                     case 'R':
+                        st.Clear();
+                        st.Append(line.PadLeft(currentLineLength));
+                        break;
                     default:
                         break;
                 }
@@ -145,7 +147,7 @@ namespace ZALLANIX {
             StringBuilder st = new StringBuilder();
             for (int i = 0; i < line.Length; i++)
                 if (line[i] == '\\') {
-                    if (i < line.Length - 2) {
+                    if (i < line.Length - 1) {
                         char ch = line[++i];
                         if (ch == '#' || ch == '\\')
                             st.Append(line[i]);

@@ -50,12 +50,12 @@ namespace ZALLANIX.Tests {
         [Fact]
         public void Job2_FillsJustifiesAndPadsPages() {
             Assert.Equal(new[] {
-                "Formatting   text  to  a  line",
-                "length means filling each line",
-                "with  words  and spreading the",
-                "spaces between them evenly.",
+                "A  paragraph  is filled to the",
+                "line length, and then each  of",
+                "its  lines  but  the  last  is",
+                "justified with spaces.",
                 "", ""
-            }, Format(".PL 6\n.LN 30\nFormatting text to a line length means filling each line with words and spreading the spaces between them evenly.\n"));
+            }, Format(".PL 6\n.LN 30\nA paragraph is filled to the line length, and then each of its lines but the last is justified with spaces.\n"));
         }
 
         [Fact]
@@ -79,9 +79,20 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
+        public void Job5_CentredAndFlushRightModes() {
+            Assert.Equal(new[] {
+                " Centred mode text goes here", " across several words to fill", "     more than one line.",
+                "     Right mode text goes here", "  across several words to fill", "           more than one line.",
+                "", ""
+            }, Format(".PL 8\n.LN 30\n.JU C\nCentred mode text goes here across several words to fill more than one line.\n.BR\n" +
+                ".JU R\nRight mode text goes here across several words to fill more than one line.\n.BR\n"));
+        }
+
+        [Fact]
         public void Job6_SpacingAndNoSpaceMode() {
             Assert.Equal(new[] { "a", "", "", "b", "", "c", "", "d", "e", "f", "", "" },
                 Format(".PL 12\n.NF\na\n.SP 2\nb\n.MS\n.BR\nc\n.BR\n.SS\nd\n.NS\n.SP 3\ne\nf\n"));
+            Assert.Equal(new[] { "a", "", "b", "c", "", "" }, Format(".PL 3\n.MS\na\n.BR\nb\n.BR\nc\n"));
         }
 
         [Fact]
@@ -94,6 +105,15 @@ namespace ZALLANIX.Tests {
         public void Job8_CentresTheNextLines() {
             Assert.Equal(new[] { "            Title", "        Sub title here", "Normal text line.", "", "" },
                 Format(".PL 5\n.LN 30\n.CE 2\nTitle\nSub title here\nNormal text line.\n"));
+        }
+
+        [Fact]
+        public void Job9_Indentation() {
+            Assert.Equal(new[] {
+                "    Indented   paragraph  text", "    goes on for  a  number  of", "    words   to   see   how", "    indentation fills out.",
+                "  One line.", "Back at the margin.", "", ""
+            }, Format(".PL 8\n.LN 30\n.IN 4\nIndented paragraph text goes on for a number of words to see how indentation fills out.\n" +
+                ".IN\n:IN 2\nOne line.\n.IN\nBack at the margin.\n"));
         }
 
         [Fact]
@@ -110,6 +130,16 @@ namespace ZALLANIX.Tests {
         public void Job11_HeaderTrapOnEveryPage() {
             Assert.Equal(new[] { "Page 1", "a", "b", "c", "Page 2", "d", "e", "" },
                 Format(".PL 4\n.NF\na\nb\nc\nd\ne\n", "", ".DM HD\nPage #%\n..\n.AT 1 HD\n"));
+        }
+
+        [Fact]
+        public void Job12_SymbolsAndEscapes() {
+            DateTime today = DateTime.Now;
+            Assert.Equal(new[] {
+                $"  at 3: {today.Day:D2}/{today.Month:D2}/{today.Year} i2 l30 n1 o7 p4 pg1",
+                "  Escapes # and \\ inside, and at the end #", "  ends in \\", ""
+            }, Format(".PL 4\n.LN 30\n.LM 7\n.NF\n:IN 2\nat #C: #D/#M/#Y i#I l#L n#N o#O p#P pg#%\n" +
+                "Escapes \\# and \\\\ inside, and at the end \\#\nends in \\\\\n"));
         }
 
         [Fact]
