@@ -34,8 +34,11 @@ namespace ZALLANIX {
         private void ProcessTrap(int trapLineNumber, Dictionary<string, List<string>> macros) {
             string trapMacroName = traps[trapLineNumber];
             if (macros.ContainsKey(trapMacroName)) {
+                List<string> pendingText = txtBuffer; //a trap runs inside a flush: its commands must not flush this text again
+                txtBuffer = new List<string>();
                 foreach (string item in macros[trapMacroName])
                     Process(item, false);
+                txtBuffer = pendingText;
             }
         }
 
@@ -616,9 +619,9 @@ namespace ZALLANIX {
                         }
                         break;
                     default:
-                        String macroCallName = line.Substring(1);
+                        String macroCallName = line.Substring(1, 2);
                         if (line.StartsWith(".") || line.StartsWith(":"))   //executes a macro 
-                            if (line.Length == 3 || (line.Length > 3 && line.Substring(4) == " ")) {
+                            if (line.Length == 3 || (line.Length > 3 && line.Substring(3, 1) == " ")) {
                                 if (macros.ContainsKey(macroCallName))
                                     foreach (string item in macros[macroCallName])
                                         Process(item, toBuffer);

@@ -18,7 +18,7 @@ namespace ZALLANIX {
                 if (arg == "-removeduplinefeeds")
                     removeDupeLineFeeds = true;
                 else
-                    switch (arg.Substring(0, 3)) {
+                    switch (arg.PadRight(3).Substring(0, 3)) {
                         case "-m=": macrofile = arg.Replace("-m=", ""); break;
                         case "-i=": inputfilelist = arg.Replace("-i=", ""); break;
                         case "-o=": outputfile = arg.Replace("-o=", ""); break;
@@ -48,7 +48,7 @@ namespace ZALLANIX {
             if (macrofile.Length > 0)
                 files.Add(macrofile);
 
-            foreach (string s in inputfilelist.Split(','))
+            foreach (string s in inputfilelist.Split(',', StringSplitOptions.RemoveEmptyEntries))
                 if (s.Contains("*")) {
                     string path = @".\";
                     string file = "";

@@ -38,6 +38,8 @@ namespace ZALLANIX.Tests {
             Assert.Equal(3, output.Length);
             Assert.Contains("first", output);
             Assert.Contains("second", output);
+            Assert.Equal(new[] { "text", "", "" }, Run("-h -m=m.txt -i=part1.txt -o=out.txt", "", "m.txt", ".PL 3\n.NF\n", "part1.txt", "text\n").output);
+            Assert.Equal(new[] { "text", "", "" }, Run("-m=m.txt -i=part1.txt, -o=out.txt", "", "m.txt", ".PL 3\n.NF\n", "part1.txt", "text\n").output);
         }
 
         [Fact]
@@ -124,12 +126,15 @@ namespace ZALLANIX.Tests {
                 "Body of an unknown macro", ".TI", "End.", "", ""
             }, Format(".PL 12\n.NF\n.TI\n.AM TI\nAn added line\n..\n.TI\n.AM NO\nBody of an unknown macro\n..\n.RM TI\n.TI\nEnd.\n",
                 "", ".DM TI\n.SP 1\nMy title line\nSecond line of it\n..\n"));
+            Assert.Equal(new[] { "My title", "", "" }, Format(".PL 3\n.NF\n.TI with words after it\n", "", ".DM TI\nMy title\n..\n"));
         }
 
         [Fact]
         public void Job11_HeaderTrapOnEveryPage() {
             Assert.Equal(new[] { "Page 1", "a", "b", "c", "Page 2", "d", "e", "" },
                 Format(".PL 4\n.NF\na\nb\nc\nd\ne\n", "", ".DM HD\nPage #%\n..\n.AT 1 HD\n"));
+            Assert.Equal(new[] { "Page 1", "", "a", "b", "Page 2", "", "c", "" },
+                Format(".PL 4\n.NF\na\nb\nc\n", "", ".DM HD\nPage #%\n.SP 1\n..\n.AT 1 HD\n"));
         }
 
         [Fact]
