@@ -59,7 +59,7 @@ namespace ZALLANIX {
                 txtFile.WriteLine(line);
 
             currentLineNumber++;
-            //Insert SOLVOFEN-PR multiple-line spacing here
+            //multiple-line spacing
             for (int i = 1; i < multipleLineSpacing && currentLineNumber <= currentPageLength; i++)
                 if (!traps.ContainsKey(currentLineNumber)) {
                     if (debug)
