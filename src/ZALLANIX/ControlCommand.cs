@@ -163,7 +163,7 @@ namespace ZALLANIX {
                             case 'B':
                                 break;
                             case 'C':
-                                st.Append(st.ToString().Length.ToString());
+                                st.Append(st.Length.ToString());
                                 break;
                             case 'D':
                                 st.Append(instantiatedAt.Day.ToString("D2")); break;
@@ -325,12 +325,12 @@ namespace ZALLANIX {
                             lineLength += item.Length;
                         }
 
-                    if (line.ToString().Length > 0) {
+                    if (line.Length > 0) {
                         string _line = JustifyLine(linesInBuffer++, line.ToString().TrimEnd());
                         if (fillOn && justifyOn && (justifyMode == 'C' || justifyMode == 'R')) {
                             WriteLineToTextFile(_line);
                         } else
-                            WriteLineToTextFile(line.ToString().TrimEnd().TrimEnd());
+                            WriteLineToTextFile(line.ToString().TrimEnd());
                         if (currentLineNumber > currentPageLength) {
                             currentLineNumber = 1; currentPageNumber++;
                         }
@@ -359,8 +359,7 @@ namespace ZALLANIX {
             if (!line.StartsWith(".") && !line.StartsWith(":"))
                 WriteLine(line, toBuffer);
             else if (line.Length == 2 || (line.Length > 2 && line.Substring(2, 1) == " ")) {
-                string cmdEcho = line.ToUpper().Substring(0, 2);
-                if (cmdEcho == ".*")
+                if (line.ToUpper().Substring(0, 2) == ".*")
                     return;
             } else if (line.Length > 2) { //there is a param
                 switch (line.ToUpper().Substring(0, 3)) {
