@@ -269,11 +269,11 @@ namespace ZALLANIX {
                             break;
                     }
 
-                bool trap_noFillOnMode = false;
+                bool singleShortLine = false;
                 if (fillOn && justifyOn && justifyMode == 'N' && txtBuffer.Count == 1 && txtBuffer[0].Length < currentLineLength)
-                    trap_noFillOnMode = true;
+                    singleShortLine = true;
 
-                if (fillOn && !trap_noFillOnMode) {
+                if (fillOn && !singleShortLine) {
                     List<string> buffer = new List<string>();
                     foreach (string _line in txtBuffer)
                         foreach (string _item in _line.Split(' '))

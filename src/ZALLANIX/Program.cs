@@ -63,12 +63,12 @@ namespace ZALLANIX {
                     if (path == "")
                         path = "." + Path.DirectorySeparatorChar;
 
-                    string[] files2 = Directory.GetFiles(path, file);
-                    foreach (string file2 in files2)
-                        if (file2.StartsWith(@".\"))
-                            files.Add(file2.Replace(@".\", ""));
+                    string[] matchedFiles = Directory.GetFiles(path, file);
+                    foreach (string matchedFile in matchedFiles)
+                        if (matchedFile.StartsWith(@".\"))
+                            files.Add(matchedFile.Replace(@".\", ""));
                         else
-                            files.Add(file2);
+                            files.Add(matchedFile);
                 } else
                     files.Add(s);
         }
