@@ -6,7 +6,7 @@ using Xunit;
 namespace ZALLANIX.Tests {
     // Each test runs the built program as a user does, in a fresh folder holding the files it wrote,
     // because Program keeps its file list and traps in static fields.
-    public class JobTests {
+    public class ProgramTests {
         static (string console, string[] output) Run(string args, string input, params string[] namesAndTexts) {
             string dir = Directory.CreateTempSubdirectory("zallanix").FullName;
             for (int i = 0; i < namesAndTexts.Length; i += 2)
@@ -33,7 +33,7 @@ namespace ZALLANIX.Tests {
             Run("-m=m.txt -i=d.txt -o=out.txt " + extraArgs, "", "m.txt", macros, "d.txt", document).output;
 
         [Fact]
-        public void Job1_WildcardInputList() {
+        public void WildcardInputList() {
             string[] output = Run("-m=m.txt -i=part*.txt -o=out.txt", "", "m.txt", ".PL 3\n.NF\n", "part1.txt", "first\n", "part2.txt", "second\n").output;
             Assert.Equal(3, output.Length);
             Assert.Contains("first", output);
@@ -43,14 +43,14 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job1_PromptsAndDefaultMacroFile() {
+        public void PromptsAndDefaultMacroFile() {
             var (console, output) = Run("", "\npart1.txt\nout.txt\n", "MACRO.TXT", ".PL 3\n.NF\n.DM HD\nHeader\n..\n.AT 1 HD\n", "part1.txt", "text\n");
             Assert.StartsWith("Enter macro filename (defaults to MACRO.TXT): Enter input filename list (comma separated): Enter output filename (defaults to no output file): ", console);
             Assert.Equal(new[] { "Header", "text", "" }, output);
         }
 
         [Fact]
-        public void Job2_FillsJustifiesAndPadsPages() {
+        public void FillsJustifiesAndPadsPages() {
             Assert.Equal(new[] {
                 "A  paragraph  is filled to the",
                 "line length, and then each  of",
@@ -61,14 +61,14 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job3_PreviewsOnConsoleWithoutOutputFile() {
+        public void PreviewsOnConsoleWithoutOutputFile() {
             var (console, output) = Run("-m=m.txt -i=d.txt", "\n", "m.txt", "", "d.txt", "Line #N of #L\n.SP 2\nEnd.\n");
             Assert.Null(output);
             Assert.Equal("Enter output filename (defaults to no output file): Line 1 of 65\n\n\nEnd.\n", console);
         }
 
         [Fact]
-        public void Job4_BreakAndFillModes() {
+        public void BreakAndFillModes() {
             Assert.Equal(new[] {
                 "Kept   as    is",
                 "  indented line",
@@ -81,7 +81,7 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job5_CentredAndFlushRightModes() {
+        public void CentredAndFlushRightModes() {
             Assert.Equal(new[] {
                 " Centred mode text goes here", " across several words to fill", "     more than one line.",
                 "     Right mode text goes here", "  across several words to fill", "           more than one line.",
@@ -91,26 +91,26 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job6_SpacingAndNoSpaceMode() {
+        public void SpacingAndNoSpaceMode() {
             Assert.Equal(new[] { "a", "", "", "b", "", "c", "", "d", "e", "f", "", "" },
                 Format(".PL 12\n.NF\na\n.SP 2\nb\n.MS\n.BR\nc\n.BR\n.SS\nd\n.NS\n.SP 3\ne\nf\n"));
             Assert.Equal(new[] { "a", "", "b", "c", "", "" }, Format(".PL 3\n.MS\na\n.BR\nb\n.BR\nc\n"));
         }
 
         [Fact]
-        public void Job7_NewPageNeedAndPageNumbers() {
+        public void NewPageNeedAndPageNumbers() {
             Assert.Equal(new[] { "a", "b", "c", "", "", "d", "", "", "", "", "e 10", "", "", "", "" },
                 Format(".PL 5\n.NF\na\nb\nc\n.BR\n.NL 3\nd\n.BR\n.PN 9\n.PG\ne #%\n"));
         }
 
         [Fact]
-        public void Job8_CentresTheNextLines() {
+        public void CentresTheNextLines() {
             Assert.Equal(new[] { "            Title", "        Sub title here", "Normal text line.", "", "" },
                 Format(".PL 5\n.LN 30\n.CE 2\nTitle\nSub title here\nNormal text line.\n"));
         }
 
         [Fact]
-        public void Job9_Indentation() {
+        public void Indentation() {
             Assert.Equal(new[] {
                 "    Indented   paragraph  text", "    goes on for  a  number  of", "    words   to   see   how", "    indentation fills out.",
                 "  One line.", "Back at the margin.", "", ""
@@ -119,7 +119,7 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job10_DefineAppendRunAndRemoveMacros() {
+        public void DefineAppendRunAndRemoveMacros() {
             Assert.Equal(new[] {
                 "", "My title line", "Second line of it",
                 "", "My title line", "Second line of it", "An added line",
@@ -130,7 +130,7 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job11_HeaderTrapOnEveryPage() {
+        public void HeaderTrapOnEveryPage() {
             Assert.Equal(new[] { "Page 1", "a", "b", "c", "Page 2", "d", "e", "" },
                 Format(".PL 4\n.NF\na\nb\nc\nd\ne\n", "", ".DM HD\nPage #%\n..\n.AT 1 HD\n"));
             Assert.Equal(new[] { "Page 1", "", "a", "b", "Page 2", "", "c", "" },
@@ -138,7 +138,7 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job12_SymbolsAndEscapes() {
+        public void SymbolsAndEscapes() {
             DateTime today = DateTime.Now;
             Assert.Equal(new[] {
                 $"  at 3: {today.Day:D2}/{today.Month:D2}/{today.Year} i2 l30 n1 o7 p4 pg1",
@@ -148,12 +148,12 @@ namespace ZALLANIX.Tests {
         }
 
         [Fact]
-        public void Job13_CommentsAndIgnoredCommandsPrintNothing() {
+        public void CommentsAndIgnoredCommandsPrintNothing() {
             Assert.Equal(new[] { "a", "b", "", "" }, Format(".PL 4\n.NF\na\n.* a comment\n.UL underlined text\n:TM 3\nb\n"));
         }
 
         [Fact]
-        public void Job14_RemoveDupLineFeedsDropsBlankLines() {
+        public void RemoveDupLineFeedsDropsBlankLines() {
             string document = ".PL 4\n.NF\na\n\nb\n";
             Assert.Equal(new[] { "a", "", "b", "" }, Format(document));
             Assert.Equal(new[] { "a", "b", "", "" }, Format(document, "-removeduplinefeeds"));
